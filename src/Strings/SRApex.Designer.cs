@@ -48,7 +48,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Save all your measurements on a portable USB drive..
+        ///   Looks up a localized string similar to Identify the attached Apex sampling pump and upgrade its model..
         /// </summary>
         internal static string InstrumentSubTitle {
             get {
@@ -66,7 +66,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 550 Apex.
+        ///   Looks up a localized string similar to Apex 500.
         /// </summary>
         internal static string Model500 {
             get {
@@ -75,7 +75,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 541 Apex.
+        ///   Looks up a localized string similar to Apex 501.
         /// </summary>
         internal static string Model501 {
             get {
@@ -84,7 +84,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 513 Apex.
+        ///   Looks up a localized string similar to Apex 510.
         /// </summary>
         internal static string Model510 {
             get {
@@ -93,7 +93,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to 510 Apex.
+        ///   Looks up a localized string similar to Apex 511.
         /// </summary>
         internal static string Model511 {
             get {
@@ -102,7 +102,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to identify the attached instrument..
+        ///   Looks up a localized string similar to Failed to set the serial number of the attached instrument..
         /// </summary>
         internal static string SerialNumberFailed {
             get {
@@ -111,7 +111,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Successfully identified the attached instrument..
+        ///   Looks up a localized string similar to Successfully set the serial number of the attached instrument..
         /// </summary>
         internal static string SerialNumberSuccess {
             get {
@@ -120,7 +120,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to UPGRADE FAILED. PRESS START TO RETRY..
+        ///   Looks up a localized string similar to Upgrade {0} failed..
         /// </summary>
         internal static string UpgradeFailed {
             get {
@@ -129,7 +129,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to SUCCESSFULLY UPGRADED..
+        ///   Looks up a localized string similar to Successfully upgraded {0}..
         /// </summary>
         internal static string UpgradeSuccess {
             get {
