@@ -6,7 +6,16 @@ RUN_ENV := MONO_IOMAP=all LD_PRELOAD=$(OUT)/libptyserial.so LD_LIBRARY_PATH=$(OU
 
 all: build
 
-stubs:
+stubs: $(OUT)/libptyserial.so $(OUT)/libhid.so
+
+$(OUT)/libptyserial.so: stubs/serial/ptyserial.c
+	mkdir -p $(OUT)
+	gcc -shared -fPIC -O2 -Wall -o $@ $< -ldl
+
+$(OUT)/libhid.so: stubs/win32/win32.c
+	mkdir -p $(OUT)
+	gcc -shared -fPIC -O2 -Wall -o $(OUT)/libwin32.so $< -lpthread
+	for n in hid setupapi kernel32 user32; do ln -sf libwin32.so $(OUT)/lib$$n.so; done
 
 build: stubs
 	dotnet build MelreRen.slnx

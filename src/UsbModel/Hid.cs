@@ -739,7 +739,7 @@ namespace MelreRen.UsbModel
 
             // Get the devicepath name from the structure.
             // It starts at the 4th byte in the structure.
-            s = Marshal.PtrToStringAuto(new IntPtr(detailDataBuffer.ToInt32() + 4));
+            s = Marshal.PtrToStringAuto(new IntPtr(detailDataBuffer.ToInt64() + 4));
             // The index follows the enumeration index, and the caller's array caps the count, 128
             // in LocateHID.
             devicePathName[memberIndex] = s;

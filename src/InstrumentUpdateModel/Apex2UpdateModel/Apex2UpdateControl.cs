@@ -17,7 +17,6 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
     using EncodingModel;
     using IniFileModel;
     using ResourceModel;
-    using Settings;
     using SerialPortModel;
     using SecurityModel;
     using Strings;
@@ -161,7 +160,7 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
          OnIdle();
          // Read last, after OnIdle, so the saved port name and auto-detect flag are loaded into
          // iniPort.
-         CommunicationSettings = IniFile.ReadString("apexPump", "communicationSettings", DEFAULT_SETTINGS).Split(',');
+         CommunicationSettings = IniFile.ReadString(IniFile.APEX2, "communicationSettings", DEFAULT_SETTINGS).Split(',');
       }
 
       /// <summary>
@@ -762,7 +761,7 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
                   continue;
                }
 
-               if (Tpseudll.ApexPump.GeneratePassword(sn, newModelIndex, currentModelIndex) == pw)
+               if (SecurityModel.Tpseudll.ApexPump.GeneratePassword(sn, newModelIndex, currentModelIndex) == pw)
                {
                   // lastModelDetected must be exactly one of the MODELS names, for example "Apex2
                   // Plus", for any code to be accepted.
@@ -953,7 +952,7 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
       public override void WriteIniFile()
       {
          //for Apex2 USB
-         IniFile.WriteString("apexPump", "communicationSettings", String.Join(",",CommunicationSettings));
+         IniFile.WriteString(IniFile.APEX2, "communicationSettings", String.Join(",",CommunicationSettings));
       
       }
 

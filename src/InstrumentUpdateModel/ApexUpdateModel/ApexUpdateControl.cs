@@ -1034,7 +1034,7 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
       this.modelGroup.BeginInit();
       this.modelGroup.SuspendLayout();
       this.model.Properties.BeginInit();
-      this.instrumentImage.BeginInit();
+      ((System.ComponentModel.ISupportInitialize)(this.instrumentImage)).BeginInit();
       this.manualUpgradeSelection.Properties.BeginInit();
       this.setSerialNumberGroup.BeginInit();
       this.setSerialNumberGroup.SuspendLayout();
@@ -1126,7 +1126,7 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
       this.modelGroup.EndInit();
       this.modelGroup.ResumeLayout(false);
       this.model.Properties.EndInit();
-      this.instrumentImage.EndInit();
+      ((System.ComponentModel.ISupportInitialize)(this.instrumentImage)).EndInit();
       this.manualUpgradeSelection.Properties.EndInit();
       this.setSerialNumberGroup.EndInit();
       this.setSerialNumberGroup.ResumeLayout(false);

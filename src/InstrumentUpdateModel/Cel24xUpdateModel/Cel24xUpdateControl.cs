@@ -4,20 +4,12 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraTab;
 using System.ComponentModel;
-using DevExpress.XtraGrid;
-using DevExpress.XtraGrid.Views.Grid;
-using DevExpress.XtraGrid.Columns;
-using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using System.Drawing;
 using DevExpress.XtraBars;
-using DevExpress.XtraGrid.Menu;
-using DevExpress.Data;
-using DevExpress.XtraGrid.Views.Layout;
 using MelreRen.ResourceModel;
 using MelreRen.Strings;
 using MelreRen.UsbModel;
 using MelreRen.SecurityModel.Tpseudll;
-using MelreRen.SettingsModel;
 using MelreRen.ConversionModel;
 
 namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel

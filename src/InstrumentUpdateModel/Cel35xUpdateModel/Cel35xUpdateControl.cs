@@ -8,7 +8,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 
 using MelreRen.ConversionModel;
-using MelreRen.FileModel;
 using MelreRen.IniFileModel;
 using MelreRen.InstrumentUpdateModel.BaseInstrumentUpdateModel;
 using MelreRen.ResourceModel;
@@ -1216,7 +1215,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                 {
                     if (fromLevel != toLevel)
                     {
-                        uint passwordCalculated = Tpseudll.Cel35x.GeneratePassword(serialNumber, toLevel, fromLevel);
+                        uint passwordCalculated = SecurityModel.Tpseudll.Cel35x.GeneratePassword(serialNumber, toLevel, fromLevel);
                         if (passwordCalculated == passwordSupplied)
                         {
                             if (lastModelDetected == MODELS[fromLevel])

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 
 using MelreRen.ConversionModel;
-using MelreRen.LegacyModel;
 using MelreRen.InstrumentUpdateModel.BaseInstrumentUpdateModel;
 using MelreRen.ResourceModel;
 using MelreRen.SecurityModel.Tpseudll;

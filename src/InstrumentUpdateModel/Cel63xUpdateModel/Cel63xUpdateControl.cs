@@ -6,16 +6,13 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Globalization;
 using MelreRen;
-using MelreRen.BitConvertModel;
 using MelreRen.ConversionModel;
 using MelreRen.InstrumentUpdateModel;
 using MelreRen.InstrumentUpdateModel.BaseInstrumentUpdateModel;
 using MelreRen.ResourceModel;
 using MelreRen.SecurityModel;
 using MelreRen.UsbModel;
-using MelreRen.WindowModel;
 
-using DevExpress.Data;
 using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
@@ -623,7 +620,7 @@ public class Cel63xUpdateControl : BaseInstrumentUpdateControl {
 			for (int j = 0; j < MODELS.Length; j++) {
 				if (i == j) {
 				} else {
-					if (Tpseudll.Cel63x.GeneratePassword(snum, j, i) == iPassword) {
+					if (SecurityModel.Tpseudll.Cel63x.GeneratePassword(snum, j, i) == iPassword) {
 						if (modelType == MODELS[i]) {
 							return MODELS[j].ToString();
 						}

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Globalization;
 using System.Threading;
-using PortController;
 
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
@@ -217,7 +216,7 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
             OnIdle();
 
             // Open the communications as they are stored in the ini file, if there are any
-            CommunicationSettings = IniFile.ReadString("apexPump", "communicationSettings", DEFAULT_SETTINGS).Split(new char[] { ',' });            
+            CommunicationSettings = IniFile.ReadString("vapex", "communicationSettings", DEFAULT_SETTINGS).Split(new char[] { ',' });            
         }
 
         #endregion
@@ -1093,7 +1092,7 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
         public override void WriteIniFile()
         {
             // Save the communications to configuration file
-            IniFile.WriteString("apexPump", "communicationSettings", String.Join(",", CommunicationSettings));
+            IniFile.WriteString("vapex", "communicationSettings", String.Join(",", CommunicationSettings));
         }
 
         /// <include file='MelreRen.InstrumentUpdateModel.Helpdoc' path='Documentation/Function[@name="communicationProgressChanged"]/*' />

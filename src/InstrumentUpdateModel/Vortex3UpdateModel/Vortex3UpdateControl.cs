@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 
-using MelreRen.LogModel;
 using MelreRen.ResourceModel;
 using MelreRen.IniFileModel;
 using MelreRen.Strings;
@@ -123,9 +122,9 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
 
             OnIdle();
 
-            // Read from the "apexPump" section and key that WriteIniFile writes, so the two must
+            // Read from the "vortex3" section and key that WriteIniFile writes, so the two must
             // change together.
-            CommunicationSettings = IniFile.ReadString("apexPump", "communicationSettings", DEFAULT_SETTINGS).Split(',');
+            CommunicationSettings = IniFile.ReadString("vortex3", "communicationSettings", DEFAULT_SETTINGS).Split(',');
         }
 
         public override bool IsSerial
@@ -893,7 +892,7 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
 
         public override void WriteIniFile()
         {
-            IniFile.WriteString("apexPump", "communicationSettings", String.Join(",", CommunicationSettings));
+            IniFile.WriteString("vortex3", "communicationSettings", String.Join(",", CommunicationSettings));
         }
 
         protected override void CommunicationProgressChanged(ProgressChangedEventArgs e)
