@@ -21,7 +21,7 @@ build: stubs
 	dotnet build MelreRen.slnx
 
 test: build
-	$(RUN_ENV) dotnet test MelreRen.slnx --no-build
+	MONO_REGISTRY_PATH=$(CURDIR)/tests/bin/registry $(RUN_ENV) dotnet test MelreRen.slnx --no-build
 
 run: build
 	$(RUN_ENV) mono src/bin/Debug/net48/MelreRen.exe $(ARGS)

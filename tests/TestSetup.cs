@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 // WinForms, the settings file and the pages keep static state: run the tests one at a time.
@@ -8,7 +10,8 @@ using Xunit;
 namespace MelreRen.Tests
 {
 	/// <summary>
-	/// Settings go to a scratch folder, never the user's own.
+	/// Settings go to a scratch folder, never the user's own; members the pages keep to themselves
+	/// are reached by name.
 	/// </summary>
 	static class TestSetup
 	{
@@ -26,6 +29,68 @@ namespace MelreRen.Tests
 		{
 			CommandLineModel.CommandLine.Process(new[] { "/env:" + environment });
 			IniFileModel.IniFile.Initialise();
+		}
+
+		public static object Call(object target, string method, params object[] args)
+		{
+			try
+			{
+				return Member(target.GetType(), t => t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)).Invoke(target, args);
+			}
+			catch (TargetInvocationException e)
+			{
+				throw e.InnerException;
+			}
+		}
+
+		public static object Get(object target, string field)
+		{
+			return Field(target, field).GetValue(target);
+		}
+
+		public static void Set(object target, string field, object value)
+		{
+			Field(target, field).SetValue(target, value);
+		}
+
+		private static FieldInfo Field(object target, string field)
+		{
+			return Member(target.GetType(), t => t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
+		}
+
+		private static T Member<T>(Type type, Func<Type, T> find) where T : class
+		{
+			for (; type != null; type = type.BaseType)
+			{
+				T member = find(type);
+				if (member != null)
+				{
+					return member;
+				}
+			}
+			throw new MissingMemberException();
+		}
+	}
+
+	/// <summary>
+	/// A simulated serial instrument, attached with stubs/instruments/attach until disposed.
+	/// </summary>
+	sealed class Instrument : IDisposable
+	{
+		private readonly Process attach;
+		public readonly string Port;
+
+		public Instrument(string kind, params string[] settings)
+		{
+			string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "instruments", "attach");
+			attach = Process.Start(new ProcessStartInfo("bash", script + " " + kind + " " + string.Join(" ", settings)) { UseShellExecute = false, RedirectStandardOutput = true });
+			Port = attach.StandardOutput.ReadLine();
+		}
+
+		public void Dispose()
+		{
+			Process.Start("kill", "-TERM " + attach.Id).WaitForExit();
+			attach.WaitForExit();
 		}
 	}
 }
