@@ -78,6 +78,7 @@ class Instrument:
         self.serial = keys.get('serial', '1234567')
         self.model = keys.get('model', DEFAULT_MODEL[kind])
         self.unlocked = False
+        self.corrupt = keys.get('corrupt') == '1'
         # The Apex pump holds the serial behind a leading '0', as glserial(0NNNNNNN) writes it.
         self.apex_serial = '0' + self.serial
         self.bluetooth = keys.get('bluetooth', '0')
@@ -92,6 +93,12 @@ class Instrument:
         fields = CEL35X_MODELS.get(self.model) if kind == 'cel35x' else None
         if fields:
             self.header[2], self.header[89], self.header[100], self.header[123] = fields
+
+    def spoil(self, reply):
+        # Key corrupt=1 (apex, cel35x): the CRC or check sum that ends every reply is wrong.
+        if reply and self.corrupt:
+            reply = reply[:-1] + bytes([reply[-1] ^ 0xFF])
+        return reply
 
     def apex(self, text):
         text = text.rstrip('\r')
@@ -185,13 +192,13 @@ class Instrument:
                 return 0, None
             if buf[1] != 0x01 or crc16(buf[1:size + 3]) != buf[size + 3] * 256 + buf[size + 4]:
                 return 1, None
-            return size + 5, self.apex(bytes(buf[3:size + 3]).rstrip(b'\0').decode('latin-1'))
+            return size + 5, self.spoil(self.apex(bytes(buf[3:size + 3]).rstrip(b'\0').decode('latin-1')))
         if self.kind in ('cel35x', 'dbadge2') and first == 0xE8:
             if len(buf) < 22:
                 return 0, None
             if buf[1] != 0xC6 or check_sum(buf[0:20]) != buf[20] + buf[21] * 256:
                 return 1, None
-            return 22, self.cel(buf[3], buf[4:20])
+            return 22, self.spoil(self.cel(buf[3], buf[4:20]))
         if self.kind in ASCII_KINDS and first == ord('<'):
             end = buf.find(b'>')
             if end < 0:
