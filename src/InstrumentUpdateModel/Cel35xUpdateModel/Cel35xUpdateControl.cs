@@ -1018,6 +1018,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                 case MODEL_35X:
 				case MODEL_350_LITE:
 				case MODEL_354:
+                    port.Close();
                     return true;
             }
 
