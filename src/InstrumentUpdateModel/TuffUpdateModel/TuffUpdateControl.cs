@@ -11,6 +11,8 @@ namespace MelreRen.InstrumentUpdateModel.TuffUpdateModel
         public TuffUpdateControl()
         {
             instrumentType = EInstrument.TUFF_PUMP;
+            instrumentTitle.Text = "TUFF";
+            instrumentSubTitle.Text = "This program cannot identify or upgrade a TUFF pump.";
         }
     }
 }
