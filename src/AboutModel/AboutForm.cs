@@ -19,7 +19,7 @@ namespace MelreRen.AboutModel
 
 			Text = SRApplication.AppPrettyName;
 			nameLabel.Text = SRApplication.AppPrettyName;
-			versionLabel.Text = SRGeneral.Version + " " + Application.ProductVersion;
+			versionLabel.Text = SRGeneral.Version + " " + typeof(AboutForm).Assembly.GetName().Version;
 		}
 
 		private void InitializeComponent()
