@@ -172,7 +172,7 @@ static void drop_report(void)
 /* Answers one command "<NAME(value)>" with the input report "<NAME(answer)CC>": CC is the low byte
    of the sum of the characters up to ")", in hex. "?" reads SERIAL or MODEL; ZPASS(7405143) opens
    MODEL(n), which sets the model "CEL-n", and ZPASS(8441167) opens SETSER(n); each answers OK.
-   Anything else answers ERR. */
+   Anything else answers ERR. With SIM_HID_BADSUM=1, CC is one off: a reply spoilt on the way. */
 static void meter_command(const uint8_t *report)
 {
 	char text[REPORT], name[REPORT] = "", value[REPORT] = "", reply[2 * REPORT + 8];
@@ -214,6 +214,8 @@ static void meter_command(const uint8_t *report)
 	n = snprintf(reply, sizeof reply, "<%s(%.64s)", name, answer);
 	for (i = 0; i < n; i++)
 		sum += (uint8_t)reply[i];
+	if (getenv("SIM_HID_BADSUM") != NULL && strcmp(getenv("SIM_HID_BADSUM"), "1") == 0)
+		sum++;
 	snprintf(reply + n, sizeof reply - n, "%02X>", sum & 0xFF);
 
 	/* Queue the input report; a full queue drops its oldest report, as the HID driver does. */
