@@ -833,6 +833,8 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 			String reply = port.ReadString();
 			reply = ExtractDataText(reply);
 
+			port.Close();
+
 			return reply;
 		}
 
