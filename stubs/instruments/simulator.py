@@ -4,7 +4,9 @@
 #
 # Usage: simulator.py KIND key=value ...   (KIND: apex, cel35x, apex2, vapex, vortex3, dbadge2)
 # Keys: serial (7 hex characters), model (as the instrument reports it, '_' for a space),
-# cel35x: lcd=9626|10032, battery=250|330; dbadge2: bluetooth=0|1, audio=0|1, battery=250|330.
+# cel35x: lcd=9626|10032, battery=250|330; dbadge2: bluetooth=0|1, audio=0|1 (0 is on),
+# battery=250|330; apex2, vapex, vortex3, dbadge2: locked=1 refuses the download password, so
+# writes are answered ERR,Locked; busy=1 answers every command ERR,Busy.
 
 import os
 import sys
@@ -82,6 +84,8 @@ class Instrument:
         self.apex_serial = '0' + self.serial
         self.bluetooth = keys.get('bluetooth', '0')
         self.audio = keys.get('audio', '1')
+        self.locked = keys.get('locked') == '1'
+        self.busy = keys.get('busy') == '1'
         self.header = bytearray(128)
         # CEL-35X header: BCD family "350" in bytes 1 and 0, serial in 10-16, LCD in 91,
         # battery in 119-122.
@@ -154,8 +158,10 @@ class Instrument:
     def ascii(self, number, value):
         # Settings are written only after the download password; reads need none.
         password, models = ASCII_KINDS[self.kind]
-        if number == '20':
-            self.unlocked = value == password
+        if self.busy:
+            result = 'ERR,Busy'
+        elif number == '20':
+            self.unlocked = value == password and not self.locked
             result = 'OK' if self.unlocked else 'ERR,Format'
         elif number in ('3', '4') or (self.kind == 'dbadge2' and number in ('148', '152')):
             current = {'3': self.serial, '4': self.model, '148': self.bluetooth, '152': self.audio}
