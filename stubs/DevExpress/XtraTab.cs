@@ -12,25 +12,10 @@ namespace DevExpress.XtraTab
 
     public delegate void TabPageChangedEventHandler(object sender, TabPageChangedEventArgs e);
 
-    public class TabPageChangingEventArgs : System.EventArgs
+    public class TabPageChangingEventArgs : TabPageChangedEventArgs
     {
-        private readonly XtraTabPage prevPage;
-        private readonly XtraTabPage page;
-
-        public TabPageChangingEventArgs(XtraTabPage prevPage, XtraTabPage page)
+        public TabPageChangingEventArgs(XtraTabPage prevPage, XtraTabPage page) : base(prevPage, page)
         {
-            this.prevPage = prevPage;
-            this.page = page;
-        }
-
-        public XtraTabPage PrevPage
-        {
-            get { return prevPage; }
-        }
-
-        public XtraTabPage Page
-        {
-            get { return page; }
         }
     }
 

@@ -442,16 +442,22 @@ BOOL SetupDiGetDeviceInterfaceDetail(intptr_t set, const SP_DEVICE_INTERFACE_DAT
 	return ok;
 }
 
-BOOL SetupDiDestroyDeviceInfoList(intptr_t set)
+/* Frees a handle of one kind; false when the handle is not of that kind. */
+static BOOL free_object(intptr_t handle, enum kind kind)
 {
 	struct object *o;
 
 	pthread_mutex_lock(&lock);
-	o = object(set, DEVINFO);
+	o = object(handle, kind);
 	if (o != NULL)
 		o->kind = FREE;
 	pthread_mutex_unlock(&lock);
 	return o != NULL;
+}
+
+BOOL SetupDiDestroyDeviceInfoList(intptr_t set)
+{
+	return free_object(set, DEVINFO);
 }
 
 /* kernel32.dll */
@@ -607,12 +613,5 @@ intptr_t RegisterDeviceNotification(void *recipient, void *filter, int32_t flags
 
 BOOL UnregisterDeviceNotification(intptr_t handle)
 {
-	struct object *o;
-
-	pthread_mutex_lock(&lock);
-	o = object(handle, NOTIFY);
-	if (o != NULL)
-		o->kind = FREE;
-	pthread_mutex_unlock(&lock);
-	return o != NULL;
+	return free_object(handle, NOTIFY);
 }
