@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Reflection;
 using System.Windows.Forms;
 using MelreRen.InstrumentUpdateModel;
@@ -54,15 +53,6 @@ namespace MelreRen.Tests
 			return TestSetup.Call(page, "DetectInstrument").ToString();
 		}
 
-		/// <summary>
-		/// What the worker hands the page after a detection; shows no message box.
-		/// </summary>
-		private static void Show(BaseInstrumentUpdateControl page, string progress)
-		{
-			Type type = typeof(InstrumentUpdateControl).GetNestedType("ECommunicationProgress", BindingFlags.NonPublic);
-			TestSetup.Call(page, "CommunicationProgressChanged", new ProgressChangedEventArgs(0, Enum.Parse(type, progress)));
-		}
-
 		private static string Text(BaseInstrumentUpdateControl page, string field)
 		{
 			return ((Control)TestSetup.Get(page, field)).Text;
@@ -82,7 +72,7 @@ namespace MelreRen.Tests
 			Plug(pid, model);
 			BaseInstrumentUpdateControl page = Page(name);
 			Assert.Equal("FOUND_DIFFERENT", Detect(page));
-			Show(page, "FOUND_DIFFERENT");
+			TestSetup.Report(page, "FOUND_DIFFERENT");
 			Assert.Equal(SERIAL, Text(page, "serialNumber"));
 			Assert.Equal(model, Text(page, "model"));
 			Assert.Equal("FOUND_SAME", Detect(page));
@@ -157,7 +147,7 @@ namespace MelreRen.Tests
 			Plug(null, null);
 			BaseInstrumentUpdateControl page = Page(name);
 			Assert.Equal("FOUND_NO", Detect(page));
-			Show(page, "FOUND_NO");
+			TestSetup.Report(page, "FOUND_NO");
 			Assert.Equal(string.Empty, Text(page, "serialNumber"));
 			Assert.Equal(string.Empty, Text(page, "model"));
 			TestSetup.Set(page, "newModelAllowed", model);
@@ -186,7 +176,7 @@ namespace MelreRen.Tests
 			Environment.SetEnvironmentVariable("SIM_HID_BADSUM", "1");
 			BaseInstrumentUpdateControl page = Page(name);
 			Detect(page);
-			Show(page, "FOUND_DIFFERENT");
+			TestSetup.Report(page, "FOUND_DIFFERENT");
 			Assert.Equal(string.Empty, Text(page, "serialNumber"));
 		}
 

@@ -1,8 +1,5 @@
 using System;
-using System.ComponentModel;
-using System.Reflection;
 using System.Windows.Forms;
-using MelreRen.InstrumentUpdateModel;
 using MelreRen.InstrumentUpdateModel.ApexUpdateModel;
 using MelreRen.InstrumentUpdateModel.BaseInstrumentUpdateModel;
 using MelreRen.InstrumentUpdateModel.Cel35xUpdateModel;
@@ -29,8 +26,7 @@ namespace MelreRen.Tests
 		private static string Detect(BaseInstrumentUpdateControl page)
 		{
 			string result = TestSetup.Call(page, "DetectInstrument").ToString();
-			Type progress = typeof(InstrumentUpdateControl).GetNestedType("ECommunicationProgress", BindingFlags.NonPublic);
-			TestSetup.Call(page, "CommunicationProgressChanged", new ProgressChangedEventArgs(0, Enum.Parse(progress, result)));
+			TestSetup.Report(page, result);
 			return result;
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -41,6 +42,15 @@ namespace MelreRen.Tests
 			{
 				throw e.InnerException;
 			}
+		}
+
+		/// <summary>
+		/// Hands the page a progress value, such as "FOUND_DIFFERENT", as its worker does.
+		/// </summary>
+		public static void Report(object page, string progress)
+		{
+			Type type = typeof(InstrumentUpdateModel.InstrumentUpdateControl).GetNestedType("ECommunicationProgress", BindingFlags.NonPublic);
+			Call(page, "CommunicationProgressChanged", new ProgressChangedEventArgs(0, Enum.Parse(type, progress)));
 		}
 
 		public static object Get(object target, string field)
