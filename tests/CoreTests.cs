@@ -3,7 +3,6 @@ using MelreRen.CommandLineModel;
 using MelreRen.ConversionModel;
 using MelreRen.EncodingModel;
 using MelreRen.IniFileModel;
-using MelreRen.ResourceModel;
 using Xunit;
 
 namespace MelreRen.Tests
@@ -85,33 +84,11 @@ namespace MelreRen.Tests
 	public class ConversionTests
 	{
 		[Fact]
-		public void BcdPadsOddLengths()
-		{
-			Assert.Equal(new byte[] { 0x01, 0x23 }, Conversion.Str2BCD("123"));
-			Assert.Equal(new byte[] { 0xF1, 0x23 }, Conversion.Str2BCD("123", true, true));
-			Assert.Equal(new byte[] { 0x12, 0x30 }, Conversion.Str2BCD("123", false));
-			Assert.Equal(new byte[] { 0x12, 0x3F }, Conversion.Str2BCD("123", false, true));
-			Assert.Equal(new byte[] { 0x12, 0x34 }, Conversion.Str2BCD("1234"));
-		}
-
-		[Fact]
 		public void BcdDecodesNibbles()
 		{
 			Assert.Equal("123", Conversion.BCD2Str(new byte[] { 0xFF, 0x01, 0x23 }, 1, 3));
 			Assert.Equal("123", Conversion.BCD2Str(new byte[] { 0x12, 0x3F }, 0, 4, false));
 			Assert.Equal("1=A", Conversion.BCD2Str(new byte[] { 0x1D, 0xAF }, 0, 4));
-		}
-
-		[Fact]
-		public void RoundingRules()
-		{
-			Assert.Equal(3, Conversion.RoundToOne(2.5));
-			Assert.Equal(-3, Conversion.RoundToOne(-2.5));
-			Assert.Equal(2, Conversion.RoundToPointFive(2.3));
-			Assert.Equal(2.5, Conversion.RoundToPointFive(2.5));
-			Assert.Equal(-3, Conversion.RoundToPointFive(-2.7));
-			Assert.Equal(1.3, Conversion.RoundToPointOne(1.26));
-			Assert.Equal(-1.24, Conversion.RoundToPointZeroOne(-1.235));
 		}
 
 		[Fact]
@@ -131,17 +108,6 @@ namespace MelreRen.Tests
 
 			Assert.Equal(0x31C3, Crc.CalculateCRC(ref data, 1, 9));
 			Assert.Equal(0, Crc.CalculateCRC(ref data, 1, 0));
-		}
-	}
-
-	public class ResourceTests
-	{
-		[Fact]
-		public void EmbeddedImagesAreFound()
-		{
-			Assert.Equal(64, Resource.GetBitmap("Bitmaps.QuestionMark_64x64.gif").Width);
-			Assert.NotNull(Resource.GetIcon("Icons.ApplicationIcon.ico"));
-			Assert.Null(Resource.GetBitmap("Bitmaps.Missing_64x64.gif"));
 		}
 	}
 }

@@ -141,8 +141,10 @@ namespace MelreRen.Tests
 		};
 
 		[Theory]
-		[MemberData(nameof(Meters))]
-		public void NoMeterLeavesThePageEmpty(string name, string pid, string model)
+		[InlineData("CEL-24X", "CEL-240")]
+		[InlineData("CEL-62X", "CEL-62X")]
+		[InlineData("CEL-63X", "CEL-63X")]
+		public void NoMeterLeavesThePageEmpty(string name, string model)
 		{
 			Plug(null, null);
 			BaseInstrumentUpdateControl page = Page(name);

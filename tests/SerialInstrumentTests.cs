@@ -45,7 +45,7 @@ namespace MelreRen.Tests
 		}
 
 		[Theory]
-		[InlineData("apex", "501", "Apex 501")]
+		[InlineData("apex", "501", "541 Apex")]
 		[InlineData("cel35x", "352", "CEL-352")]
 		public void DetectShowsEachInstrumentAndClearsWhenDetached(string kind, string model, string modelText)
 		{
@@ -97,7 +97,7 @@ namespace MelreRen.Tests
 		}
 
 		[Theory]
-		[InlineData("apex", "501", "511", "Apex 501 to Apex 511")]
+		[InlineData("apex", "501", "511", "541 Apex to 510 Apex")]
 		[InlineData("cel35x", "350", "350L", "CEL-350 to CEL-350 Lite")]
 		[InlineData("cel35x", "350", "4448-B-002", "CEL-350 to 4448-B-002")]
 		public void UpgradeBehindTheCodeCheckWritesTheNewModel(string kind, string model, string newModel, string path)

@@ -48,7 +48,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Identify the attached Apex sampling pump and upgrade its model..
+        ///   Looks up a localized string similar to Save all your measurements on a portable USB drive..
         /// </summary>
         internal static string InstrumentSubTitle {
             get {
@@ -66,7 +66,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Apex 500.
+        ///   Looks up a localized string similar to 550 Apex.
         /// </summary>
         internal static string Model500 {
             get {
@@ -75,7 +75,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Apex 501.
+        ///   Looks up a localized string similar to 541 Apex.
         /// </summary>
         internal static string Model501 {
             get {
@@ -84,7 +84,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Apex 510.
+        ///   Looks up a localized string similar to 513 Apex.
         /// </summary>
         internal static string Model510 {
             get {
@@ -93,7 +93,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Apex 511.
+        ///   Looks up a localized string similar to 510 Apex.
         /// </summary>
         internal static string Model511 {
             get {
@@ -102,7 +102,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Failed to set the serial number of the attached instrument..
+        ///   Looks up a localized string similar to Failed to identify the attached instrument..
         /// </summary>
         internal static string SerialNumberFailed {
             get {
@@ -111,7 +111,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Successfully set the serial number of the attached instrument..
+        ///   Looks up a localized string similar to Successfully identified the attached instrument..
         /// </summary>
         internal static string SerialNumberSuccess {
             get {
@@ -120,7 +120,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Upgrade {0} failed..
+        ///   Looks up a localized string similar to UPGRADE FAILED. PRESS START TO RETRY..
         /// </summary>
         internal static string UpgradeFailed {
             get {
@@ -129,7 +129,7 @@ namespace MelreRen.Strings {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Successfully upgraded {0}..
+        ///   Looks up a localized string similar to SUCCESSFULLY UPGRADED..
         /// </summary>
         internal static string UpgradeSuccess {
             get {

@@ -6,17 +6,12 @@ namespace DevExpress.Utils
 {
     public enum DefaultBoolean
     {
-        Default,
-        True,
         False
     }
 
     public enum HorzAlignment
     {
-        Default,
-        Near,
-        Center,
-        Far
+        Default
     }
 
     /// <summary>

@@ -14,22 +14,10 @@ namespace DevExpress.XtraBars
 
     public class ItemClickEventArgs : EventArgs
     {
-        private readonly BarItem item;
-
-        public ItemClickEventArgs(BarItem item)
-        {
-            this.item = item;
-        }
-
-        public BarItem Item
-        {
-            get { return item; }
-        }
     }
 
     public enum BarItemPaintStyle
     {
-        Standard,
         CaptionGlyph
     }
 
@@ -106,7 +94,7 @@ namespace DevExpress.XtraBars
                     {
                         if (ItemClick != null)
                         {
-                            ItemClick(this, new ItemClickEventArgs(this));
+                            ItemClick(this, new ItemClickEventArgs());
                         }
                     };
                 }

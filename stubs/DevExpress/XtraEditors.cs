@@ -1,7 +1,6 @@
 // Stand-in for the DevExpress WinForms suite's editors (DevExpress.XtraEditors and its Controls
 // and Repository namespaces), built on the plain Windows Forms controls.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
@@ -277,7 +276,7 @@ namespace DevExpress.XtraEditors.Controls
     /// <summary>
     /// The items of a combo box; changes show in the owning editor's list at once.
     /// </summary>
-    public class ComboBoxItemCollection : IEnumerable
+    public class ComboBoxItemCollection
     {
         private readonly List<object> items = new List<object>();
         private readonly ComboBoxEdit owner;
@@ -343,25 +342,12 @@ namespace DevExpress.XtraEditors.Controls
                 owner.EndUpdate();
             }
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            return items.GetEnumerator();
-        }
     }
 
     public class EditorButton
     {
-        private readonly ButtonPredefines kind;
-
         public EditorButton(ButtonPredefines kind)
         {
-            this.kind = kind;
-        }
-
-        public ButtonPredefines Kind
-        {
-            get { return kind; }
         }
     }
 

@@ -106,7 +106,6 @@ namespace DevExpress.XtraTab
         private int selectedIndex = -1;
         private XtraTabPage pendingPage;
         private bool initializing;
-        private DefaultBoolean showTabHeader = DefaultBoolean.Default;
 
         public event TabPageChangingEventHandler SelectedPageChanging;
         public event TabPageChangedEventHandler SelectedPageChanged;
@@ -128,12 +127,7 @@ namespace DevExpress.XtraTab
 
         public DefaultBoolean ShowTabHeader
         {
-            get { return showTabHeader; }
-            set
-            {
-                showTabHeader = value;
-                header.Visible = value != DefaultBoolean.False;
-            }
+            set { header.Visible = value != DefaultBoolean.False; }
         }
 
         public int SelectedTabPageIndex

@@ -134,13 +134,13 @@ class Instrument:
             block = bytes([0xD7, 0xB5, 67, 0]) + bytes(self.header)
             cs = check_sum(block)
             return block + bytes([cs & 0xFF, cs >> 8])
+        if self.kind != 'cel35x':
+            return None
         if cmd == 0x67:
             if key != b'\x3B\x4E':
                 return cel_reply(1)
             self.header[119:123] = data[2:6]
             return cel_reply(0)
-        if self.kind != 'cel35x':
-            return None
         if cmd == 0x7E:
             if key != b'\x3C\x5E' or data[2] not in CEL35X_IDS:
                 return cel_reply(1)
