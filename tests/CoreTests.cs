@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using MelreRen.CommandLineModel;
 using MelreRen.ConversionModel;
 using MelreRen.EncodingModel;
@@ -78,6 +80,31 @@ namespace MelreRen.Tests
 
 			Assert.True(IniFile.DeleteSection("s"));
 			Assert.False(IniFile.TestForSection("s"));
+		}
+
+		[Fact]
+		public void AFileThatDoesNotLoadIsLeftAsItIs()
+		{
+			string file = Path.Combine(TestSetup.ConfigHome, "MelreRen", "MelreRen", "iniCorrupt", "MelreRen.xml");
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, "<root><section name=\"s\">");
+			// The load error is shown in a message box: close it as the user does
+			using (Timer timer = new Timer { Interval = 100 })
+			{
+				timer.Tick += delegate
+				{
+					foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList())
+					{
+						form.Close();
+					}
+				};
+				timer.Start();
+				TestSetup.LoadSettings("iniCorrupt");
+			}
+
+			IniFile.WriteString("s", "text", "hello");
+			Assert.Equal("default", IniFile.ReadString("s", "text", "default"));
+			Assert.Equal("<root><section name=\"s\">", File.ReadAllText(file));
 		}
 	}
 

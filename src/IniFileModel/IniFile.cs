@@ -259,16 +259,20 @@ namespace MelreRen.IniFileModel
 			{
 				// A load failure also leaves initialised false.
 				xmlDocument = new XmlDocument();
-				StreamReader sr = new StreamReader(path, encoding);
-				XmlTextReader tr = new XmlTextReader(sr);
-				// Read the document into memory
-				xmlDocument.Load(tr);
-				// Close the stream reader
-				tr.Close();
-				sr.Close();
+				using (StreamReader sr = new StreamReader(path, encoding))
+				using (XmlTextReader tr = new XmlTextReader(sr))
+				{
+					// Read the document into memory
+					xmlDocument.Load(tr);
+					// Close the stream reader
+					tr.Close();
+					sr.Close();
+				}
 			}
 			catch (Exception e)
 			{
+				// No document is kept, so the writers change nothing either.
+				xmlDocument = null;
 				MessageBox.Show(e.Message, SRApplication.AppPrettyName, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;
 			}
@@ -316,6 +320,26 @@ namespace MelreRen.IniFileModel
 			{
 				return true;
 			}
+			// The document is saved beside the file first, so a failed save leaves the old file as
+			// it was.
+			string newPath = path + ".new";
+
+			// Initialise our stream writer and save the xml doc
+			try
+			{
+				// Overwrites the file rather than appending to it.
+				using (StreamWriter sw = new StreamWriter(newPath, false, encoding))
+				{
+					xmlDocument.Save(sw);
+					sw.Close();
+				}
+			}
+			catch (Exception e)
+			{
+				MessageBox.Show(e.Message, SRApplication.AppPrettyName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return false;
+			}
+
 			if (File.Exists(path))
 			{
 				try
@@ -328,14 +352,9 @@ namespace MelreRen.IniFileModel
 					return false;
 				}
 			}
-
-			// Initialise our stream writer and save the xml doc
 			try
 			{
-				// Overwrites the file rather than appending to it.
-				StreamWriter sw = new StreamWriter(path, false, encoding);
-				xmlDocument.Save(sw);
-				sw.Close();
+				File.Move(newPath, path);
 			}
 			catch (Exception e)
 			{
