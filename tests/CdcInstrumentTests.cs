@@ -158,6 +158,19 @@ namespace MelreRen.Tests
 		}
 
 		[Theory]
+		[InlineData("vapex")]
+		[InlineData("vortex3")]
+		public void PumpWithoutAModelReplyIsNotFound(string kind)
+		{
+			BaseInstrumentUpdateControl page = NewPage(kind);
+			using (Attach(kind, "nomodel=1"))
+			{
+				Assert.Equal("FOUND_NO", Detect(page));
+				Assert.Null(TestSetup.Get(page, "lastSerialNumberDetected"));
+			}
+		}
+
+		[Theory]
 		[MemberData(nameof(Kinds))]
 		public void CodeIsCheckedOnlyAtSixDigitsAndRefused(string kind)
 		{

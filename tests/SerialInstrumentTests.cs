@@ -137,6 +137,30 @@ namespace MelreRen.Tests
 		}
 
 		[Fact]
+		public void ApexSerialNumberRefusedByThePumpFails()
+		{
+			using (Instrument meter = new Instrument("apex", "serial=1A2B3C4", "locked=1"))
+			{
+				BaseInstrumentUpdateControl page = Page("apex", meter.Port);
+				Detect(page);
+				Control(page, "setSerialNumber").Text = "7654321";
+
+				Assert.Equal("FAILURE", TestSetup.Call(page, "SerialNumberUpdate").ToString());
+			}
+		}
+
+		[Fact]
+		public void ApexWithoutAModelReplyIsNotFound()
+		{
+			using (Instrument meter = new Instrument("apex", "serial=1A2B3C4", "nomodel=1"))
+			{
+				BaseInstrumentUpdateControl page = Page("apex", meter.Port);
+				Assert.Equal("FOUND_NO", Detect(page));
+				Assert.Equal(string.Empty, Control(page, "serialNumber").Text);
+			}
+		}
+
+		[Fact]
 		public void Cel35xLcdAndBatteryBehindTheGateAreWritten()
 		{
 			using (Instrument meter = new Instrument("cel35x", "serial=1A2B3C4", "lcd=9626", "battery=250"))

@@ -106,6 +106,18 @@ namespace MelreRen.Tests
 		}
 
 		[Fact]
+		public void DisposingThePageStopsItsWorker()
+		{
+			CountingPage page = new CountingPage();
+			page.Run(false, false);
+			BackgroundWorker worker = (BackgroundWorker)TestSetup.Get(page, "communicationThread");
+			page.Dispose();
+			Pump(300);
+
+			Assert.False(worker.IsBusy);
+		}
+
+		[Fact]
 		public void DelayStopsEarlyOnCancel()
 		{
 			CountingPage page = new CountingPage();

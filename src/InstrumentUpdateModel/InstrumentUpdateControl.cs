@@ -372,9 +372,12 @@ namespace MelreRen.InstrumentUpdateModel {
       }
 
       /// <summary>
-      /// Only designer components are disposed here. The communication worker is not stopped.
+      /// Designer components are disposed here, and the communication worker is asked to stop.
       /// </summary>
       protected override void Dispose(bool disposing) {
+         if (disposing) {
+            this.KillInstrumentCommunicationThread();
+         }
          if (disposing && (this.components != null)) {
             this.components.Dispose();
          }

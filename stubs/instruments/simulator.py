@@ -6,7 +6,8 @@
 # Keys: serial (7 hex characters), model (as the instrument reports it, '_' for a space),
 # cel35x: lcd=9626|10032, battery=250|330; dbadge2: bluetooth=0|1, audio=0|1 (0 is on),
 # battery=250|330; apex2, vapex, vortex3, dbadge2: locked=1 refuses the download password, so
-# writes are answered ERR,Locked; busy=1 answers every command ERR,Busy.
+# writes are answered ERR,Locked; busy=1 answers every command ERR,Busy; apex: locked=1 refuses
+# the serial number write; apex, apex2, vapex, vortex3: nomodel=1 leaves the model query unanswered.
 
 import os
 import sys
@@ -87,6 +88,7 @@ class Instrument:
         self.audio = keys.get('audio', '1')
         self.locked = keys.get('locked') == '1'
         self.busy = keys.get('busy') == '1'
+        self.nomodel = keys.get('nomodel') == '1'
         self.header = bytearray(128)
         # CEL-35X header: BCD family "350" in bytes 1 and 0, serial in 10-16, LCD in 91,
         # battery in 119-122.
@@ -109,9 +111,9 @@ class Instrument:
         if text == 'glserial':
             return apex_reply(True, self.apex_serial + '\r')
         if text == 'gmodel':
-            return apex_reply(True, self.model + '\r')
+            return None if self.nomodel else apex_reply(True, self.model + '\r')
         if text in ('gtestzl(1)', 'gtestzl(0)'):
-            self.unlocked = text == 'gtestzl(1)'
+            self.unlocked = text == 'gtestzl(1)' and not self.locked
             return apex_reply(True)
         if text.startswith('glserial(') and text.endswith(')'):
             value = text[9:-1]
@@ -167,6 +169,8 @@ class Instrument:
         password, models = ASCII_KINDS[self.kind]
         if self.busy:
             result = 'ERR,Busy'
+        elif number == '4' and value == '' and self.nomodel:
+            return None
         elif number == '20':
             self.unlocked = value == password and not self.locked
             result = 'OK' if self.unlocked else 'ERR,Format'

@@ -874,11 +874,14 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
 
                   if (lastModelDetected == null)
                   {
+                     lastSerialNumberDetected = null;
                      result = EDetection.FOUND_NO;
                   }
-
-                  result = EDetection.FOUND_DIFFERENT;
-                  WritePassword();
+                  else
+                  {
+                     result = EDetection.FOUND_DIFFERENT;
+                     WritePassword();
+                  }
                }
                else
                {
@@ -1046,7 +1049,7 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
          {
             manualUpgradeSelection.Enabled = SNCount != 0;
             upgradeGroup.Enabled = SNCount != 0;
-            performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0);
+            performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
          }
          else
          {

@@ -257,13 +257,13 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
       return serialNumber;
     }
     /// <summary>
-    /// gtestzl(1) and gtestzl(0) bracket the write. The result is the ack of the closing gtestzl(0)
-    /// only.
+    /// gtestzl(1) and gtestzl(0) bracket the write. The result needs the ack of the write and of the
+    /// closing gtestzl(0).
     /// </summary>
     public bool WriteSerialNumber()
     {
       string command, response;
-      bool ackReply;
+      bool ackReply, written;
 
       // Enable access to the write command...
       command = "gtestzl(1)" + COMMAND_TERMINATION;
@@ -271,13 +271,13 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
 
       // Send the new serial number...
       command = "glserial" + COMMAND_OPEN_BRACKET + "0" + setSerialNumber.Text + COMMAND_CLOSE_BRACKET + COMMAND_TERMINATION;
-      SendCommand(command, true, out response, out ackReply);
+      SendCommand(command, true, out response, out written);
 
       // Disable access to the write command...
       command = "gtestzl(0)" + COMMAND_TERMINATION;
       SendCommand(command, true, out response, out ackReply);
 
-      return ackReply;
+      return written && ackReply;
     }
     /// <summary>
     /// Writes only when the pump still reports the serial number that was detected, so a swapped
@@ -769,10 +769,13 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
             if (lastModelDetected == null)
             {
               // The settings are correct but we have not detected anything on the port...
+              lastSerialNumberDetected = null;
               detection = EDetection.FOUND_NO;
             }
-
-            detection = EDetection.FOUND_DIFFERENT;
+            else
+            {
+              detection = EDetection.FOUND_DIFFERENT;
+            }
           }
           else
           {
@@ -938,7 +941,7 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
         manualUpgradeSelection.Enabled = (iLength != 0);
         upgradeGroup.Enabled = (iLength != 0);
         // Index 0 is the caption entry, so a real model must be selected.
-        performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0);
+        performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
       }
       else
       {

@@ -785,7 +785,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
                 this.upgradeGroup.Enabled = (serialNumberLength != 0);
                 // With security ignored, the upgrade depends only on picking a real model, not on
                 // an authorisation code.
-                this.performUpgrade.Enabled = (this.manualUpgradeSelection.SelectedIndex > 0);
+                this.performUpgrade.Enabled = (this.manualUpgradeSelection.SelectedIndex > 0) & (this.communicationMode == InstrumentUpdateControl.ECommunicationMode.DETECT);
             }
             else
             {

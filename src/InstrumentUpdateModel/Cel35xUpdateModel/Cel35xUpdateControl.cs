@@ -571,12 +571,13 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
         }
 
         /// <summary>
-        /// Header byte 91 zero means LCD_9626, anything else LCD_10032. newLcd stays LCD_9626 when
-        /// no valid header arrives.
+        /// Header byte 91 zero means LCD_9626, anything else LCD_10032. newLcd stays LCD_9626, and
+        /// false is returned, when no valid header arrives.
         /// </summary>
         public bool ReadLcd(out ELcd newLcd)
         {
             newLcd = ELcd.LCD_9626;
+            bool success = false;
 
             if (port.Open() == false)
             {
@@ -596,11 +597,12 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                     newLcd = ELcd.LCD_9626;
                 else
                     newLcd = ELcd.LCD_10032;
+                success = true;
             }
 
             port.Close();
 
-            return true;
+            return success;
         }
 
         /// <summary>
@@ -682,11 +684,12 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
 
         /// <summary>
         /// Header byte 119 equal to 0x1C means 250 mAh, any other value 330 mAh. The result stays
-        /// CAPACITY_250 when no valid header arrives.
+        /// CAPACITY_250, and false is returned, when no valid header arrives.
         /// </summary>
         public bool ReadBattery(out EBattery newBattery)
         {
             newBattery = EBattery.CAPACITY_250;
+            bool success = false;
 
             if (port.Open() == false)
             {
@@ -706,11 +709,12 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                     newBattery = EBattery.CAPACITY_250;
                 else
                     newBattery = EBattery.CAPACITY_330;
+                success = true;
             }
 
             port.Close();
 
-            return true;
+            return success;
         }
 
         public bool WriteBattery(EBattery newBattery)
@@ -1273,9 +1277,10 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
 		}
 
 		/// <summary>
-		/// A new serial number triggers reading model, LCD and battery and reports FOUND_DIFFERENT;
-		/// the same serial number reports FOUND_SAME without reading again. No reply clears the
-		/// cached serial number and model, so the next reply counts as new.
+		/// A new serial number triggers reading model, LCD and battery and reports FOUND_DIFFERENT,
+		/// or FOUND_NO when no model is read; the same serial number reports FOUND_SAME without
+		/// reading again. No reply clears the cached serial number and model, so the next reply
+		/// counts as new.
 		/// </summary>
 		protected override EDetection DetectInstrument()
 		{
@@ -1293,9 +1298,12 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
 
 						lastModelDetected = ReadModel();
 						if (lastModelDetected == null)
+						{
+							lastSerialNumberDetected = null;
 							detection = EDetection.FOUND_NO;
-
-						detection = EDetection.FOUND_DIFFERENT;
+						}
+						else
+							detection = EDetection.FOUND_DIFFERENT;
 
                         ELcd lcd;
                         if (ReadLcd(out lcd))
@@ -1498,7 +1506,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                 upgradeGroup.Enabled = (serialNumberLength != 0);
                 // Index 0 is the select-required-model placeholder, so a real model must be chosen
                 // first.
-                performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0);
+                performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
             }
             else
             {

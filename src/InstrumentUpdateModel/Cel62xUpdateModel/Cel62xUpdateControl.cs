@@ -965,7 +965,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel62xUpdateModel
                 upgradeGroup.Enabled = serialNumberLen != 0;
 
                 // Index 0 is the prompt, so Upgrade needs a real model chosen.
-                performUpgrade.Enabled = manualUpgradeSelection.SelectedIndex > 0;
+                performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
             }
             else
             {

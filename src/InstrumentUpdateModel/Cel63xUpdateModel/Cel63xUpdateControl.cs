@@ -820,7 +820,7 @@ public class Cel63xUpdateControl : BaseInstrumentUpdateControl {
 			upgradeGroup.Enabled = (snSize != 0) ;
 			// Index 0 is the "select" placeholder, so a real model must be chosen before
 			// upgrading.
-			performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) ;
+			performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT) ;
 		} else {
 			// normal mode
 			upgradeGroup.Enabled = (newModelAllowed != null) ;

@@ -1009,20 +1009,23 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
                     // or resending the password.
                     if (serialNumber != lastSerialNumberDetected)
                     {
-                        // A new serial number leads to a model read and then the flash password,
-                        // in that order, before the port is closed.
+                        // A new serial number leads to a model read and, when a model is read, the
+                        // flash password, in that order, before the port is closed.
                         lastSerialNumberDetected = serialNumber;
                         lastModelDetected = ReadModel();
 
                         if (lastModelDetected == null)
                         {
+                            lastSerialNumberDetected = null;
                             returnValue = EDetection.FOUND_NO;
                         }
+                        else
+                        {
+                            returnValue = EDetection.FOUND_DIFFERENT;
 
-                        returnValue = EDetection.FOUND_DIFFERENT;
-
-                        // write the password to unlock the flash
-                        WritePassword();
+                            // write the password to unlock the flash
+                            WritePassword();
+                        }
                     }
                     else
                     {
@@ -1171,7 +1174,7 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
                 manualUpgradeSelection.Enabled = (serialNumberNone != 0);
                 upgradeGroup.Enabled = (serialNumberNone != 0);
                 // Index 0 is the placeholder, so a real model must be chosen first.
-                performUpgrade.Enabled = manualUpgradeSelection.SelectedIndex > 0;
+                performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
             }
             else
             {

@@ -822,11 +822,15 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
                         lastModelDetected = ReadModel();
                         if (lastModelDetected == null)
                         {
+                            lastSerialNumberDetected = null;
                             detection = EDetection.FOUND_NO;
                         }
-                        detection = EDetection.FOUND_DIFFERENT;
-                        // Enter password to prevent unwanted upgrades
-                        WritePassword();
+                        else
+                        {
+                            detection = EDetection.FOUND_DIFFERENT;
+                            // Enter password to prevent unwanted upgrades
+                            WritePassword();
+                        }
                     }
                     else
                     {
@@ -951,7 +955,7 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
             {
                 manualUpgradeSelection.Enabled = inSelect;
                 upgradeGroup.Enabled = inSelect;
-                performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0);
+                performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
             }
             else
             {

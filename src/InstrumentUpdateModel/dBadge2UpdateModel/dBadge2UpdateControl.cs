@@ -716,6 +716,7 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 		public bool ReadBattery(out EBattery newBattery)
 		{
 			newBattery = EBattery.CAPACITY_250;
+			bool success = false;
 
 			if(!port.Open())
 			{
@@ -738,11 +739,12 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 					newBattery = EBattery.CAPACITY_250;
 				else
 					newBattery = EBattery.CAPACITY_330;
+				success = true;
 			}
 
 			port.Close();
 
-			return true;
+			return success;
 		}
 
 		public bool WriteBattery(EBattery newBattery)
@@ -1434,7 +1436,7 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 				upgradeGroup.Enabled = (serialNumberSize != 0) ? true : false;
 				// The Upgrade button stays disabled while the prompt item is selected. Because of
 				// this, performUpgrade_Click never reads the prompt.
-				performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0 ) ? true : false;
+				performUpgrade.Enabled = ((manualUpgradeSelection.SelectedIndex > 0 ) & (communicationMode == ECommunicationMode.DETECT)) ? true : false;
 			}
 			else
 			{
