@@ -158,7 +158,7 @@ namespace MelreRen.UsbModel
           // LocateHID must run again before the next swap.
           if (hidHandle != 0)
             FileIOApiDeclarations.CloseHandle(hidHandle);
-          if (hidHandle != 0)
+          if (readHandle != 0)
             FileIOApiDeclarations.CloseHandle(readHandle);
         }
         catch (Exception e)
@@ -177,9 +177,9 @@ namespace MelreRen.UsbModel
           security.bInheritHandle = Convert.ToInt32(true);
           security.nLength = Marshal.SizeOf(security);
 
-          // Auto-reset event created signaled. An overlapped ReadFile resets it to nonsignaled
-          // when the read starts and signals it when the read completes.
-          eventObject = FileIOApiDeclarations.CreateEvent(ref security, Convert.ToInt32(false), Convert.ToInt32(true), "");
+          // Auto-reset event created nonsignaled, so a read that fails to start never signals
+          // it. An overlapped ReadFile signals it when the read completes.
+          eventObject = FileIOApiDeclarations.CreateEvent(ref security, Convert.ToInt32(false), Convert.ToInt32(false), "");
 
           //Initialize the overlapped structure.
 
@@ -280,6 +280,11 @@ namespace MelreRen.UsbModel
       {
         ((ReadInputReportDelegate)ar.AsyncState).EndInvoke(ref hidDetected, ref readBuffer,
           ref success, ar);
+        // A failed read has closed the device and read handles, so no later swap may use them.
+        if (!hidDetected)
+        {
+          hidHandle = hidReadHandle = FileIOApiDeclarations.INVALID_HANDLE_VALUE;
+        }
 
         // EndInvoke hands back the ref arguments, so success and readBuffer are known only here.
         // The event is set only on success; otherwise SwapReports waits out its full timeout and
@@ -411,6 +416,16 @@ namespace MelreRen.UsbModel
 
         hidDetected = false;
 
+        // Handles and the registration left from an earlier call are released first.
+        if (hidReadHandle != FileIOApiDeclarations.INVALID_HANDLE_VALUE)
+          FileIOApiDeclarations.CloseHandle(hidReadHandle);
+        if (hidWriteHandle != FileIOApiDeclarations.INVALID_HANDLE_VALUE)
+          FileIOApiDeclarations.CloseHandle(hidWriteHandle);
+        if (hidNotificationHandle != IntPtr.Zero)
+          StopReceivingDeviceNotifications(hidNotificationHandle);
+        hidReadHandle = hidWriteHandle = FileIOApiDeclarations.INVALID_HANDLE_VALUE;
+        hidNotificationHandle = IntPtr.Zero;
+
         // Get the GUID of the Hid class (for human interface devices)
 
         security.lpSecurityDescriptor = 0;
@@ -512,7 +527,7 @@ namespace MelreRen.UsbModel
             hidReadHandle = FileIOApiDeclarations.CreateFile(hidPath, FileIOApiDeclarations.GENERIC_READ, 3, ref security, 3, // FileIOApiDeclarations.OPEN_EXISTING
             FileIOApiDeclarations.FILE_FLAG_OVERLAPPED, 0);
 
-            // Treated as exclusive access held elsewhere; hidWriteHandle is then left as it was.
+            // Treated as exclusive access held elsewhere; hidWriteHandle then stays invalid.
             if (hidReadHandle == FileIOApiDeclarations.INVALID_HANDLE_VALUE)
             {
               hidExclusiveAccess = true;
@@ -891,12 +906,14 @@ namespace MelreRen.UsbModel
         // nonzero.
         if ((success != 0))
         {
-          // Get details for buttons and values.
+          // Get details for buttons and values. Each HIDP_VALUE_CAPS takes 72 bytes, and the
+          // array must hold every one the device reports.
+          valueCaps = new byte[Math.Max(valueCaps.Length, Capabilities.NumberInputValueCaps * 72)];
           HidApiDeclarations.HidP_GetValueCaps((int)HidApiDeclarations.HIDP_REPORT_TYPE.HidP_Input, ref valueCaps[0], ref Capabilities.NumberInputValueCaps, ppData);
           // All the capabilities that we care about are retrieved.
 
           // Free resources.
-          HidApiDeclarations.HidD_FreePreparsedData(ref ppData);
+          HidApiDeclarations.HidD_FreePreparsedData(ppData);
 
         }
       }

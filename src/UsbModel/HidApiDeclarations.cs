@@ -56,9 +56,9 @@ namespace MelreRen.UsbModel
     [DllImport("hid.dll")]
     public static extern bool HidD_FlushQueue(int HidDeviceObject);
 
-    // Takes the preparsed data pointer itself; Hid.cs passes the address of its variable.
+    // Takes the preparsed data pointer itself.
     [DllImport("hid.dll")]
-    public static extern bool HidD_FreePreparsedData(ref IntPtr PreparsedData);
+    public static extern bool HidD_FreePreparsedData(IntPtr PreparsedData);
 
     [DllImport("hid.dll")]
     public static extern int HidD_GetAttributes(int HidDeviceObject, ref HIDD_ATTRIBUTES Attributes);

@@ -518,15 +518,17 @@ BOOL WriteFile(int32_t handle, const uint8_t *buffer, int32_t length, int32_t *w
 
 /* Takes the oldest queued input report. With none queued the read does not complete: it returns
    FALSE (pending, on an overlapped handle) and its event stays unsignalled until CancelIo; the
-   meter only speaks when spoken to. */
+   meter only speaks when spoken to. A read that can't start (a closed handle, a meter unplugged)
+   fails at once and leaves the event as it was. */
 BOOL ReadFile(int32_t handle, uint8_t *buffer, int32_t length, int32_t *read, OVERLAPPED *overlapped)
 {
 	BOOL ok;
 
 	pthread_mutex_lock(&lock);
-	if (overlapped != NULL)
+	ok = device(handle, GENERIC_READ) != NULL && length >= REPORT;
+	if (ok && overlapped != NULL)
 		set_event(overlapped->hEvent, 0);
-	ok = device(handle, GENERIC_READ) != NULL && length >= REPORT && meter.count > 0;
+	ok = ok && meter.count > 0;
 	if (ok)
 	{
 		memcpy(buffer, meter.queue[meter.first], REPORT);
