@@ -383,9 +383,8 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
          Thread.Sleep(100);
          string response = port.ReadString();
          response = ExtractDataText(response);
-         string result = response;
          port.Close();
-         return result;
+         return response;
       }
 
       public bool WriteModel()
@@ -614,9 +613,9 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
             byte[] buffer = new byte[MAX_PACKET_SIZE];
             // Starts at the buffer size so the loop cannot finish before the size byte (index 2)
             // has arrived and the real frame length is known.
-            int blockSize = buffer.Length;
+            int frameLength = buffer.Length;
             bool done = false;
-            bool headerFound = true;
+            bool headerPending = true;
             Array.Clear(buffer, 0, buffer.Length);
 
             long endTick = DateTime.Now.Ticks + (30 * 100 * 1000); // 0.3 seconds in 100nS ticks
@@ -633,14 +632,14 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
 
                   if (size >= 3)
                   {
-                     if (headerFound)
+                     if (headerPending)
                      {
-                        blockSize = CalcBufferBlockSize(buffer[2]) + 5;
-                        headerFound = false;
+                        frameLength = CalcBufferBlockSize(buffer[2]) + 5;
+                        headerPending = false;
                      }
                   }
 
-                  if (size >= blockSize)
+                  if (size >= frameLength)
                   {
                      done = true;
                      break;
@@ -659,7 +658,7 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
 
             if (done)
             {
-               result = new byte[blockSize];
+               result = new byte[frameLength];
                Array.Copy(buffer, 0, result, 0, result.Length);
             }
 
@@ -782,7 +781,7 @@ namespace MelreRen.InstrumentUpdateModel.Apex2UpdateModel
       /// </summary>
       /// <param name="sender">Object that sends event</param>
       /// <param name="e">The System.EventArgs object</param>
-      new private void serialNumber_EditValueChanged(object sender, EventArgs e)
+      private void serialNumber_EditValueChanged(object sender, EventArgs e)
       {
          // An empty serial number means no pump, so the entered code is cleared too.
          if (serialNumber.Text.Length == 0)

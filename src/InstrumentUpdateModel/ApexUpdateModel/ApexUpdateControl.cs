@@ -397,24 +397,24 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
     /// </summary>
     private byte CalcBlockSizeMin(int length)
     {
-      byte code;
+      byte blockSizeMin;
       if (length <= 8)
       {
-        code = (byte)length;
+        blockSizeMin = (byte)length;
       }
       else if (length <= 16)
       {
-        code = 16;
+        blockSizeMin = 16;
       }
       else if (length <= 32)
       {
-        code = 32;
+        blockSizeMin = 32;
       }
       else
       {
-        code = 64;
+        blockSizeMin = 64;
       }
-      return code;
+      return blockSizeMin;
     }
     /// <summary>
     /// Codes 0-8 are literal lengths. 9, 10 and 11 stand for 16, 32 and 64.
@@ -542,7 +542,7 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
         byte[] buffer = new byte[MAX_PACKET_SIZE];
         // Until three bytes are in, the expected length is the whole 69-byte buffer. The size code
         // then sets it to block + 5.
-        int blockSize = buffer.Length;
+        int frameLength = buffer.Length;
         bool complete = false;
         bool firstRead = true;
 
@@ -569,12 +569,12 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
             {
               if (firstRead)
               {
-                blockSize = CalcBufferBlockSize(buffer[2]) + 5;
+                frameLength = CalcBufferBlockSize(buffer[2]) + 5;
                 firstRead = false;
               }
             }
 
-            if (totalBytes >= blockSize)
+            if (totalBytes >= frameLength)
             {
               complete = true;
               break;
@@ -594,7 +594,7 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
 
         if (complete)
         {
-          return_buffer = new byte[blockSize];
+          return_buffer = new byte[frameLength];
           Array.Copy(buffer, 0, return_buffer, 0, return_buffer.Length);
         }
 
@@ -969,10 +969,10 @@ namespace MelreRen.InstrumentUpdateModel.ApexUpdateModel
         // Begin by inserting the appropriate caption...
         collection.Add(new ComboBoxItem(new Model(SRGeneral.SelectRequiredModel, string.Empty, string.Empty, -1)));
 
-        collection.Add(new ComboBoxItem(new Model(SRApex.Model500, MODEL_ID_500, MODEL_500, LEVEL_NUMBER_500)));
-        collection.Add(new ComboBoxItem(new Model(SRApex.Model501, MODEL_ID_501, MODEL_501, LEVEL_NUMBER_501)));
-        collection.Add(new ComboBoxItem(new Model(SRApex.Model510, MODEL_ID_510, MODEL_510, LEVEL_NUMBER_510)));
-        collection.Add(new ComboBoxItem(new Model(SRApex.Model511, MODEL_ID_511, MODEL_511, LEVEL_NUMBER_511)));
+        collection.Add(new ComboBoxItem(new Model(SRApex.Model500, MODEL_500, MODEL_ID_500, LEVEL_NUMBER_500)));
+        collection.Add(new ComboBoxItem(new Model(SRApex.Model501, MODEL_501, MODEL_ID_501, LEVEL_NUMBER_501)));
+        collection.Add(new ComboBoxItem(new Model(SRApex.Model510, MODEL_510, MODEL_ID_510, LEVEL_NUMBER_510)));
+        collection.Add(new ComboBoxItem(new Model(SRApex.Model511, MODEL_511, MODEL_ID_511, LEVEL_NUMBER_511)));
       }
       catch (Exception)
       {

@@ -456,8 +456,6 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
         /// <include file='MelreRen.InstrumentUpdateModel.Helpdoc' path='Documentation/Function[@name="ReadModel"]/*' />
         public string ReadModel()
         {
-            string model;
-
             if (!port.Open())
             {
                 return null;
@@ -475,11 +473,9 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
             // Extract the pertinent part of the response containing the data required
             reply = ExtractDataText(reply);
 
-            model = reply;
-
             port.Close();
 
-            return model;
+            return reply;
         }
 
         /// <include file='MelreRen.InstrumentUpdateModel.Helpdoc' path='Documentation/Function[@name="WriteModel"]/*' />
@@ -556,7 +552,7 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
             }
             // Calculate CRC (Cyclic Redundancy Check) on the data stored in the 
 			// buffer
-            ushort crc = Crc.CalculateCRC(ref buffer, ACK_BYTE, (ushort)(blockSizeMin + 2));
+            ushort crc = Crc.CalculateCRC(ref buffer, 1, (ushort)(blockSizeMin + 2));
 
             // High byte first, which is the order CheckBlock reassembles.
             buffer[blockSizeMin + 3] = (byte)(crc >> 8);    // MSB Part
@@ -702,7 +698,7 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
             }
 
             // Calc CRC
-            ushort crc = Crc.CalculateCRC(ref buffer, ACK_BYTE, (ushort)(length + 2));
+            ushort crc = Crc.CalculateCRC(ref buffer, 1, (ushort)(length + 2));
 
             // Get expected CRC data
             ushort bufferCrc = (ushort)((buffer[length + 3] << 8) | buffer[length + 4]);
@@ -1162,17 +1158,17 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
         /// <include file='MelreRen.InstrumentUpdateModel.Helpdoc' path='Documentation/Function[@name="onIdle"]/*' />
         public override void OnIdle()
         {
-            int serialNumberNone = serialNumber.Text.Length;
-            int setSerialNumberNone = setSerialNumber.Text.Length;
+            int serialNumberLength = serialNumber.Text.Length;
+            int setSerialNumberLength = setSerialNumber.Text.Length;
 
-            modelGroup.Enabled = (serialNumberNone != 0);
-            passwordGroup.Enabled = (serialNumberNone != 0);
+            modelGroup.Enabled = (serialNumberLength != 0);
+            passwordGroup.Enabled = (serialNumberLength != 0);
 
             // If manual selection mode is enabled then disable normal upgrade group
             if (MainForm.Ignore_Security_Mode_Active)
             {
-                manualUpgradeSelection.Enabled = (serialNumberNone != 0);
-                upgradeGroup.Enabled = (serialNumberNone != 0);
+                manualUpgradeSelection.Enabled = (serialNumberLength != 0);
+                upgradeGroup.Enabled = (serialNumberLength != 0);
                 // Index 0 is the placeholder, so a real model must be chosen first.
                 performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
             }
@@ -1184,12 +1180,12 @@ namespace MelreRen.InstrumentUpdateModel.VapexUpdateModel
                 performUpgrade.Enabled = communicationMode == ECommunicationMode.DETECT;
             }
 
-			setSerialNumberGroup.Enabled = (serialNumberNone != 0) && 
+			setSerialNumberGroup.Enabled = (serialNumberLength != 0) && 
 												(MainForm.Engineering_Mode_Active || 
 												 MainForm.Distributor_Mode_Active);
 
             // The Set button needs a full-length entry and detection mode.
-            performSetSerialNumber.Enabled = (setSerialNumberNone == SERIAL_NUMBER_LENGTH) && 
+            performSetSerialNumber.Enabled = (setSerialNumberLength == SERIAL_NUMBER_LENGTH) && 
 												communicationMode == ECommunicationMode.DETECT;
         }
         #endregion

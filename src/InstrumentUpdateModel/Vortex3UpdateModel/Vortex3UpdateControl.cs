@@ -359,13 +359,12 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
             port.WriteString(GET_MODEL_CMD);
             Thread.Sleep(100);
 
-            string model = port.ReadString();
-            model = ExtractDataText(model);
-            string language = model;
+            string response = port.ReadString();
+            response = ExtractDataText(response);
 
             port.Close();
 
-            return language;
+            return response;
         }
 
         public bool WriteModel()
@@ -604,7 +603,7 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
                 bool messageRead = false;
                 // True only until the length has been taken from the size byte. It is then
                 // cleared, so later chunks cannot change the length.
-                bool blockSizeKnown = true;
+                bool blockSizePending = true;
 
                 Array.Clear(buffer, 0, buffer.Length);
 
@@ -621,10 +620,10 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
 
                         if (byteCount >= 3)
                         {
-                            if (blockSizeKnown)
+                            if (blockSizePending)
                             {
                                 blockLength = CalcBufferBlockSize(buffer[2]) + 5;
-                                blockSizeKnown = false;
+                                blockSizePending = false;
                             }
                         }
 
@@ -945,16 +944,16 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
 
         public override void OnIdle()
         {
-            bool inSelect = serialNumber.Text.Length != 0;
-            bool existingSerialNumber = setSerialNumber.Text.Length == SERIAL_NUMBER_LENGTH;
+            bool serialNumberPresent = serialNumber.Text.Length != 0;
+            bool newSerialNumberComplete = setSerialNumber.Text.Length == SERIAL_NUMBER_LENGTH;
 
-            modelGroup.Enabled = inSelect;
-            passwordGroup.Enabled = inSelect;
+            modelGroup.Enabled = serialNumberPresent;
+            passwordGroup.Enabled = serialNumberPresent;
 
             if (MainForm.Ignore_Security_Mode_Active)
             {
-                manualUpgradeSelection.Enabled = inSelect;
-                upgradeGroup.Enabled = inSelect;
+                manualUpgradeSelection.Enabled = serialNumberPresent;
+                upgradeGroup.Enabled = serialNumberPresent;
                 performUpgrade.Enabled = (manualUpgradeSelection.SelectedIndex > 0) & (communicationMode == ECommunicationMode.DETECT);
             }
             else
@@ -966,7 +965,7 @@ namespace MelreRen.InstrumentUpdateModel.Vortex3UpdateModel
             setSerialNumberGroup.Enabled = (serialNumber.Text.Length != 0) && (MainForm.Engineering_Mode_Active || MainForm.Distributor_Mode_Active);
             // The Set button needs exactly SERIAL_NUMBER_LENGTH characters typed and no mode other
             // than detection in progress.
-            performSetSerialNumber.Enabled = existingSerialNumber && communicationMode == ECommunicationMode.DETECT;
+            performSetSerialNumber.Enabled = newSerialNumberComplete && communicationMode == ECommunicationMode.DETECT;
         }
 
         private const string MODEL_VORTEX3_STD = "Vortex3 Std"; private const string MODEL_ID_VORTEX3_STD = "0";
