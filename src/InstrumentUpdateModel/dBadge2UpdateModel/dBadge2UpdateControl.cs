@@ -853,11 +853,9 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 
 			reply = ExtractDataText(reply);
 
-			string retVal = reply;
-
 			port.Close();
 
-			return retVal;
+			return reply;
 		}
 
 		public byte[] MakeModelBlock(string model)
@@ -947,9 +945,9 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 			int index = 0;
 			while( index < size )
 			{
-				ushort hi_byte = data[index++];
-				hi_byte += (ushort)(data[index++] << 8);
-				cs += hi_byte;
+				ushort word = data[index++];
+				word += (ushort)(data[index++] << 8);
+				cs += word;
 			}
 			cs = (ushort)(0x10000 - cs);
 			return cs;
@@ -1015,8 +1013,7 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 
 		private string GetStringFromBuffer(ref byte[] buffer)
 		{
-			string str = null;
-			return str;
+			return null;
 		}
 
 		private byte[] ReadReply()
@@ -1413,7 +1410,7 @@ namespace MelreRen.InstrumentUpdateModel.dBadge2UpdateModel
 			if(manualUpgradeSelection.SelectedIndex < 1)
 				return;
 
-			Model m = (manualUpgradeSelection.SelectedItem as dBadge2UpdateModel.dBadge2UpdateControl.Model);
+			Model m = (manualUpgradeSelection.SelectedItem as Model);
 			if(m != null)
 			{
 				newModelAllowed = m.ModelText;
