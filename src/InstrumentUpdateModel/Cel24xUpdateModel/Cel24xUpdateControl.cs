@@ -139,8 +139,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
             if (this.InvokeRequired)
             {
                 LocateHidDelegate function = new LocateHidDelegate(LocateHid);
-                bool result = (bool)this.Invoke(function, (object[])null);
-                return result;
+                return (bool)this.Invoke(function, (object[])null);
             }
             return hid.LocateHID(this.Handle, false);
         }
@@ -153,7 +152,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
         /// </summary>
         public string ExtractReplyText(string inText)
         {
-            String replyText = string.Empty; ;
+            String replyText = string.Empty;
             if (inText == null)
             {
                 return string.Empty;
@@ -182,14 +181,14 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
                 // returns "1". A reply with ")>" adjacent skips the check.
                 if (crc.Length > 0)
                 {
-                    Int32 CRC = 0;
+                    Int32 calculatedCrc = 0;
                     for (int i = 0; i <= idx_value_end_marker; i++)
                     {
-                        CRC += Convert.ToInt32(inText[i]);
+                        calculatedCrc += Convert.ToInt32(inText[i]);
                     }
-                    CRC = CRC & 0x00FF;
+                    calculatedCrc = calculatedCrc & 0x00FF;
                     int replyCRC = Int32.Parse(crc, System.Globalization.NumberStyles.HexNumber);
-                    if ((CRC - replyCRC) != 0)
+                    if ((calculatedCrc - replyCRC) != 0)
                     {
                         return string.Empty;
                     }
@@ -323,8 +322,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
 
         public string ReadModel()
         {
-            string model = SendCommand(READ_MODEL_COMMAND); 
-            return model;
+            return SendCommand(READ_MODEL_COMMAND); 
         }
 
         /// <summary>
@@ -366,8 +364,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
 
         private string BuildCommand(string command)
         {
-            string commandString = command;
-            return commandString;
+            return command;
         }
 
         protected override string GetModelText(string modelID)
@@ -793,9 +790,9 @@ namespace MelreRen.InstrumentUpdateModel.Cel24xUpdateModel
                 this.performUpgrade.Enabled = (this.communicationMode == InstrumentUpdateControl.ECommunicationMode.DETECT);
             }
             this.setSerialNumberGroup.Enabled = ((serialNumberLength != 0) & (MainForm.Engineering_Mode_Active | MainForm.Distributor_Mode_Active));
-            // 7 matches SERIAL_NUMBER_LENGTH; the set button stays off for any other length and
-            // while another operation is running.
-            if (setSerialNumberLength == 7)
+            // The set button stays off for any other length and while another operation is
+            // running.
+            if (setSerialNumberLength == SERIAL_NUMBER_LENGTH)
             {
                 this.performSetSerialNumber.Enabled = this.communicationMode == ECommunicationMode.DETECT;
             }

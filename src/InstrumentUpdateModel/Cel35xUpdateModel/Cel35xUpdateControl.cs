@@ -253,11 +253,11 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
 			InitializeComponent();
 
             if (MainForm.Engineering_Mode_Active)
-                defaultHeight = 433 + 0;
+                defaultHeight = 433;
             else if (MainForm.Distributor_Mode_Active)
-                defaultHeight = 433 + 0;
+                defaultHeight = 433;
             else
-                defaultHeight = 345 + 0;
+                defaultHeight = 345;
             
 			instrumentType = InstrumentUpdateControl.EInstrument.CEL_35X;
 
@@ -617,7 +617,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                 return false;
             }
 
-            byte[] dataRequest = new byte[] { 0x2C, 0x4E, (byte)(int)newLcd };
+            byte[] dataRequest = new byte[] { 0x2C, 0x4E, (byte)newLcd };
             byte[] set_lcd_setting_request = MakeCommandBlock(ECommsCommand.SET_LCD, dataRequest);
 
             SendBlock(set_lcd_setting_request);
@@ -1026,8 +1026,8 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
                     return true;
             }
 
-            byte[] set_model_request = MakeCommandBlock(ECommsCommand.SET_IS, MakeIsBlock(newModelAllowed));
-            SendBlock(set_model_request);
+            byte[] set_is_request = MakeCommandBlock(ECommsCommand.SET_IS, MakeIsBlock(newModelAllowed));
+            SendBlock(set_is_request);
 
             byte[] reply = ReadBlock((int)ECommsSize.REPLY_BLOCK_SHORT, (int)ECommsTimeOut.REPLY_RX);
             if ((reply != null) && (reply.Length == (int)ECommsSize.REPLY_BLOCK_SHORT) && (CheckReplyBlock(reply) == ReceiveError.NONE))
@@ -1160,7 +1160,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
 		{            
             port.WriteBinary(buffer);
 
-            long timeout = DateTime.Now.Ticks + ((Int64)5000 * (Int64)10000);
+            long timeout = DateTime.Now.Ticks + ((Int64)5000 * 10000);
             while (DateTime.Now.Ticks < timeout)
             {                
                 if (port.BytesUsedTQ <= 0)
@@ -1495,7 +1495,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
         public override void OnIdle()
 		{
 			int serialNumberLength = serialNumber.Text.Length;
-            int setserialNumberLength = setSerialNumber.Text.Length;
+            int setSerialNumberLength = setSerialNumber.Text.Length;
             
 			modelGroup.Enabled = (serialNumberLength != 0);
 			passwordGroup.Enabled = (serialNumberLength != 0);
@@ -1516,7 +1516,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel35xUpdateModel
 
             setSerialNumberGroup.Enabled = ((serialNumberLength != 0) & (MainForm.Engineering_Mode_Active | MainForm.Distributor_Mode_Active));
             // Needs exactly 7 characters and no other operation in progress.
-            performSetSerialNumber.Enabled = (setserialNumberLength == SERIAL_NUMBER_LENGTH) & (communicationMode == ECommunicationMode.DETECT);
+            performSetSerialNumber.Enabled = (setSerialNumberLength == SERIAL_NUMBER_LENGTH) & (communicationMode == ECommunicationMode.DETECT);
 
             // The selection is copied from the last read value only while the group is disabled,
             // so a choice the user has made is not overwritten on the next idle pass.

@@ -225,12 +225,12 @@ namespace MelreRen.InstrumentUpdateModel.Cel62xUpdateModel
             {
                 // First occurrences are used, so the value ends at the first ')' and cannot itself
                 // contain one.
-                int commaStart = inText.IndexOf(COMMAND_START);
-                int commaEnd = inText.IndexOf(COMMAND_END);
+                int commandStart = inText.IndexOf(COMMAND_START);
+                int commandEnd = inText.IndexOf(COMMAND_END);
                 int valueStart = inText.IndexOf(VALUE_START);
                 int valueEnd = inText.IndexOf(VALUE_END);
 
-                if ((commaStart < 0) | (commaEnd < 0) | (valueStart < 0) | (valueEnd < 0))
+                if ((commandStart < 0) | (commandEnd < 0) | (valueStart < 0) | (valueEnd < 0))
                 {
                     return string.Empty;
                 }
@@ -239,7 +239,7 @@ namespace MelreRen.InstrumentUpdateModel.Cel62xUpdateModel
 
                 // The characters between ')' and '>' are the checksum. If '>' comes before ')',
                 // Substring throws and the catch returns empty.
-                string checkString = inText.Substring(valueEnd + 1, commaEnd - valueEnd - 1);
+                string checkString = inText.Substring(valueEnd + 1, commandEnd - valueEnd - 1);
 
                 if (checkString.Length > 0)
                 {

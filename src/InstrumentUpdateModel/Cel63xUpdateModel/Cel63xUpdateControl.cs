@@ -271,8 +271,8 @@ public class Cel63xUpdateControl : BaseInstrumentUpdateControl {
 			result = result.TrimEnd(new char[] {'\r'}) ;
 			// Keeps the last SERIAL_NUMBER_LENGTH (7) characters, so "AB1234567" becomes
 			// "1234567". Shorter replies are kept whole.
-			if (result.Length > 7) {
-				result = result.Substring(result.Length - 7) ;
+			if (result.Length > SERIAL_NUMBER_LENGTH) {
+				result = result.Substring(result.Length - SERIAL_NUMBER_LENGTH) ;
 			}
 		}
 
@@ -371,8 +371,7 @@ public class Cel63xUpdateControl : BaseInstrumentUpdateControl {
 
 	private string BuildCommand(string command) {
 		// Commands are sent exactly as given, with no framing or checksum added.
-		string result = command ;
-		return result ;
+		return command ;
 	}
 
 	protected override string GetModelText(string modelID) {
@@ -831,7 +830,7 @@ public class Cel63xUpdateControl : BaseInstrumentUpdateControl {
 
 		setSerialNumberGroup.Enabled = (snSize != 0) & (MainForm.Engineering_Mode_Active | MainForm.Distributor_Mode_Active);
 		// The Set button needs exactly 7 characters, matching SERIAL_NUMBER_LENGTH.
-		performSetSerialNumber.Enabled = (setSnSize == 7) & (communicationMode == ECommunicationMode.DETECT) ;
+		performSetSerialNumber.Enabled = (setSnSize == SERIAL_NUMBER_LENGTH) & (communicationMode == ECommunicationMode.DETECT) ;
 	}
 
 	private void manualUpgradeSelection_SelectedIndexChanged(object sender, System.EventArgs e) {
