@@ -40,7 +40,7 @@ namespace MelreRen.IniFileModel
 
 		// Version numbers
 		private static int		readVersion;
-		private static int		writeVersion =	1;
+		private static int		writeVersion =	WRITE_VERSION;
 		/// <summary>
 		/// An empty value is stored as a pair of double quotes and read back as an empty string. A
 		/// real value of two quote characters therefore also reads back as empty.
@@ -385,17 +385,17 @@ namespace MelreRen.IniFileModel
 				// and its root namespace.
 				Stream stream = assem.GetManifestResourceStream(rootNamespace + ".IniFileModel.DefaultIniFile.xml");
 
-				XmlDocument xmlDocument = new XmlDocument();
+				XmlDocument defaultDocument = new XmlDocument();
 				XmlTextReader tr = new XmlTextReader(stream);
 
 				// path must already hold the full file name; Read sets it before calling this.
 				XmlTextWriter tw = new XmlTextWriter(path, encoding);
 
 				// Load(copy) the data
-				xmlDocument.Load(tr);
+				defaultDocument.Load(tr);
 
 				// Output until the XmlTextReader dries up
-				xmlDocument.Save(tw);
+				defaultDocument.Save(tw);
 
 				tr.Close();
 				tw.Close();

@@ -395,10 +395,7 @@ namespace MelreRen.UsbModel
     }
     public bool LocateHid(IntPtr handle)
     {
-      bool success = false;
-
-      success = LocateHID(handle, true);
-      return success;
+      return LocateHID(handle, true);
     }
 
 
@@ -524,7 +521,7 @@ namespace MelreRen.UsbModel
 
             // The read handle is overlapped so a read can be waited on and cancelled. The write
             // handle is opened without that flag, so WriteFile blocks until the write finishes.
-            hidReadHandle = FileIOApiDeclarations.CreateFile(hidPath, FileIOApiDeclarations.GENERIC_READ, 3, ref security, 3, // FileIOApiDeclarations.OPEN_EXISTING
+            hidReadHandle = FileIOApiDeclarations.CreateFile(hidPath, FileIOApiDeclarations.GENERIC_READ, 3, ref security, FileIOApiDeclarations.OPEN_EXISTING,
             FileIOApiDeclarations.FILE_FLAG_OVERLAPPED, 0);
 
             // Treated as exclusive access held elsewhere; hidWriteHandle then stays invalid.
@@ -534,7 +531,7 @@ namespace MelreRen.UsbModel
             }
             else
             {
-              hidWriteHandle = FileIOApiDeclarations.CreateFile(hidPath, FileIOApiDeclarations.GENERIC_WRITE, 3, ref security, 3, // FileIOApiDeclarations.OPEN_EXISTING,    
+              hidWriteHandle = FileIOApiDeclarations.CreateFile(hidPath, FileIOApiDeclarations.GENERIC_WRITE, 3, ref security, FileIOApiDeclarations.OPEN_EXISTING,
               0, 0);
             }
 
@@ -578,12 +575,12 @@ namespace MelreRen.UsbModel
             // dropped; a shorter outData leaves the tail zero.
             outputReportBuffer[0] = 0x0;
 
-            OutputReport x = new OutputReport();
+            OutputReport outputReport = new OutputReport();
 
             int dataLength = Math.Min(outputReportBuffer.Length - 1, outData.Length);
             Array.Copy(outData, 0, outputReportBuffer, 1, dataLength);
 
-            success = x.Write(outputReportBuffer, hidWriteHandle);
+            success = outputReport.Write(outputReportBuffer, hidWriteHandle);
           }
 
           if (Capabilities.InputReportByteLength > 0)
@@ -648,7 +645,7 @@ namespace MelreRen.UsbModel
           // 28 bytes is the fixed part of DEV_BROADCAST_DEVICEINTERFACE: size, type and reserved
           // take 4 bytes each and the class GUID takes 16. The name that follows is in UTF-16,
           // e.g. dbch_size 128 -> (128 - 28) / 2 = 50 chars.
-          int stringSize = Convert.ToInt32((devBroadcastHeader.dbch_size - 28) / 2);
+          int stringSize = (devBroadcastHeader.dbch_size - 28) / 2;
           devBroadcastDeviceInterface.dbcc_name = new Char[stringSize + 1];
           Marshal.PtrToStructure(m.LParam, devBroadcastDeviceInterface);
 
@@ -715,9 +712,9 @@ namespace MelreRen.UsbModel
           deviceInfo.cbSize = 28;
           // Enumeration stops at the first failed call, which includes running past the last
           // interface.
-          int result1 = DeviceManagementApiDeclarations.SetupDiEnumDeviceInterfaces(myHandle, 0, ref myGuid, memberIndex, ref deviceInfo);
+          int result = DeviceManagementApiDeclarations.SetupDiEnumDeviceInterfaces(myHandle, 0, ref myGuid, memberIndex, ref deviceInfo);
 
-          if (result1 == 0)
+          if (result == 0)
           {
             // Something went wrong 
             lastDevice = true;
